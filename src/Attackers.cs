@@ -52,7 +52,7 @@ sealed class AttackGroup
             g.Count++;
             g.Shield += h.Shield;
             g.Mit    += h.MitTotal;
-            for (int t = 0; t < Dmg.N; t++) g.D[t] += h.D[t];
+            for (int t = 0; t < Dmg.Slots; t++) g.D[t] += h.D[t];
             if (h.Total > g.Biggest) g.Biggest = h.Total;
             // Matched by reference, so only the exact final hit marks its group, not a hit with
             // equal values.
@@ -78,7 +78,7 @@ sealed class AttackGroup
     {
         var sb = new System.Text.StringBuilder();
         // Types under 0.5 are left out. If nothing reaches 0.5, the result is an empty string.
-        for (int t = 0; t < Dmg.N; t++) if (D[t] >= 0.5f)
+        for (int t = 0; t < Dmg.Slots; t++) if (D[t] >= 0.5f)
         {
             if (sb.Length > 0) sb.Append('\n');
             sb.Append(Text.G("type" + t)).Append(": ").Append(Text.Num(D[t]));

@@ -25,12 +25,12 @@ sealed class DeathRec
     /// <summary>Mitigation by damage category, landed hits and stopped hits combined.</summary>
     public float[] MitCats()
     {
-        // Seven categories. Dmg.CatOf folds each of the Dmg.N slots into one of them.
+        // Seven categories. Dmg.CatOf folds each of the Dmg.Slots slots into one of them.
         var m = new float[7];
         // Two passes, so stopped hits add their mitigation just as landed ones do.
         for (int p = 0; p < 2; p++)             // 0 landed, 1 stopped
             foreach (var h in p == 0 ? Hits : Mits)
-                for (int i = 0; i < Dmg.N; i++) m[Dmg.CatOf(i)] += h.M[i];
+                for (int i = 0; i < Dmg.Slots; i++) m[Dmg.CatOf(i)] += h.M[i];
         return m;
     }
     /// <summary>Mitigation by its five sources.</summary>
@@ -77,13 +77,13 @@ sealed class DeathRec
     public float[] Cats()
     {
         var c = new float[7];
-        foreach (var h in Hits) for (int i = 0; i < Dmg.N; i++) c[Dmg.CatOf(i)] += h.D[i];
+        foreach (var h in Hits) for (int i = 0; i < Dmg.Slots; i++) c[Dmg.CatOf(i)] += h.D[i];
         return c;
     }
     public float[] Slots()
     {
-        var c = new float[Dmg.N];
-        foreach (var h in Hits) for (int i = 0; i < Dmg.N; i++) c[i] += h.D[i];
+        var c = new float[Dmg.Slots];
+        foreach (var h in Hits) for (int i = 0; i < Dmg.Slots; i++) c[i] += h.D[i];
         return c;
     }
     public float AttackerTotal(int a)

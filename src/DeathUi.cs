@@ -829,7 +829,7 @@ internal static class DeathUi
         AddZone(chart, null, true);
 
         float maxHit = 0f;
-        foreach (HitRec h in r.Hits) if (h.Total > maxHit) maxHit = h.Total;
+        foreach (HitRec hit in r.Hits) if (hit.Total > maxHit) maxHit = hit.Total;
 
         // the stat lines beside the ring
         List<string> rows = new List<string>();
