@@ -229,7 +229,7 @@ namespace Example
                 {
                     var p = OtherPlayer(a[1]);
                     var item = ObjectDB.instance.GetItemPrefab(a[2]) ?? throw new ArgumentException("no item called " + a[2]);
-                    p.GetComponent<VisEquipment>().SetRightItem(a[2]);
+                    p.GetComponent<VisEquipment>()?.SetRightItem(a[2]);
                     Hit(new HitData { m_attacker = p.m_zdoid, m_skill = item.GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType, m_damage = Damage(a, 3) });
                     break;
                 }
