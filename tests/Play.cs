@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
-using System.Runtime.Loader;
+using System.Runtime.CompilerServices;
+using Example;
 using Xunit;
 
 // The plug-in keeps its state in statics, so the tests run one at a time.
@@ -10,21 +13,23 @@ using Xunit;
 namespace QuanoNia.Tests
 {
     /// <summary>
-    /// One game, as a user plays it: the host from example/ in a temporary folder. The host and the
-    /// plug-in are loaded afresh each time, as when the game starts anew; the stand-ins and Harmony
-    /// are shared, and the host clears them when it is disposed.
+    /// One game, as a user plays it: the host from example/ in a temporary folder. Each game
+    /// starts as a newly started one: the plug-in's statics are put back as its type initializers
+    /// left them, and the host clears the world and the patches when it is disposed.
     /// </summary>
     sealed class Play : IDisposable
     {
         public readonly string Folder = Directory.CreateTempSubdirectory("quanonia").FullName;
-        dynamic _host;
+        readonly Host _host;
 
         /// <summary>Files to write first, such as a cfg, as (path under BepInEx/config, text).</summary>
         public Play(params (string Path, string Text)[] files)
         {
             foreach (var (path, text) in files) Write(path, text);
-            var type = new Fresh().LoadFromAssemblyName(new AssemblyName("example")).GetType("Example.Host");
-            Started = Capture(() => _host = Activator.CreateInstance(type, Folder));
+            Fresh.Start();
+            Host host = null;
+            Started = Capture(() => host = new Host(Folder));
+            _host = host;
         }
 
         public string Started { get; }
@@ -56,11 +61,33 @@ namespace QuanoNia.Tests
             Directory.Delete(Folder, true);
         }
 
-        sealed class Fresh : AssemblyLoadContext
+        /// <summary>The plug-in's statics as they stand after its type initializers: plain fields by
+        /// value, arrays by their contents, and the collections that start empty.</summary>
+        static class Fresh
         {
-            protected override Assembly Load(AssemblyName name) => name.Name is "example" or "QuanoNia"
-                ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
-                : null;
+            static readonly List<Action> Resets = new List<Action>();
+
+            static Fresh()
+            {
+                foreach (var type in typeof(Plugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
+                {
+                    RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+                    foreach (var f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral))
+                    {
+                        object value = f.GetValue(null);
+                        if (value is Array array)
+                        {
+                            var first = (Array)array.Clone();
+                            Resets.Add(() => Array.Copy(first, array, first.Length));
+                        }
+                        else if (!f.IsInitOnly) Resets.Add(() => f.SetValue(null, value));
+                        else if (value != null && (int?)value.GetType().GetProperty("Count")?.GetValue(value) == 0)
+                            Resets.Add(() => value.GetType().GetMethod("Clear").Invoke(value, null));
+                    }
+                }
+            }
+
+            public static void Start() { foreach (var reset in Resets) reset(); }
         }
     }
 }
