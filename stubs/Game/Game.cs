@@ -195,7 +195,7 @@ public class HitData
 
 public class Skills
 {
-    public enum SkillType { None, Swords, Axes, Clubs, Unarmed }
+    public enum SkillType { None, Swords, Clubs }
 }
 
 public class SEMan
@@ -238,7 +238,7 @@ public class ItemDrop : MonoBehaviour
             public StatusEffect m_attackStatusEffect;
         }
 
-        public enum ItemType { None, OneHandedWeapon, TwoHandedWeapon, Shield, Trophy, Material }
+        public enum ItemType { None, OneHandedWeapon, Trophy }
 
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
@@ -421,7 +421,7 @@ public class TextInput
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public class TextsDialog

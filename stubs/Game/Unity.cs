@@ -383,7 +383,6 @@ namespace UnityEngine
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct Vector3
@@ -413,11 +412,9 @@ namespace UnityEngine
         public Vector2 min => new Vector2(x, y);
         public Vector2 size => new Vector2(width, height);
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
-        public float xMin => x;
         public float yMin => y;
         public float xMax => x + width;
-        public float yMax => y + height;
-        public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
+        public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < y + height;
     }
 
     public struct Color
@@ -437,7 +434,7 @@ namespace UnityEngine
     {
         public static string ToHtmlStringRGB(Color c)
         {
-            int B(float v) => Mathf.Clamp((int)Math.Round(v * 255f), 0, 255);
+            int B(float v) => Math.Clamp((int)Math.Round(v * 255f), 0, 255);
             return $"{B(c.r):X2}{B(c.g):X2}{B(c.b):X2}";
         }
     }
@@ -452,7 +449,6 @@ namespace UnityEngine
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);
-        public static int Clamp(int v, int min, int max) => Math.Clamp(v, min, max);
         public static float Clamp01(float v) => Math.Clamp(v, 0f, 1f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
@@ -486,7 +482,6 @@ namespace UnityEngine
         }
 
         public void SetPixels(Color[] colors) { m_pixels = (Color[])colors.Clone(); }
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void Apply() { }
     }
 
