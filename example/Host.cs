@@ -172,8 +172,9 @@ namespace Example
         ZDOID Record(long user, string prefab, int level)
         {
             var id = new ZDOID(user, ++_ids);
-            ZDOMan.instance.m_objectsByID[id] = new ZDO(prefab.GetStableHashCode());
-            ZDOMan.instance.m_objectsByID[id].Set(ZDOVars.s_level, level);
+            var zdo = new ZDO(prefab.GetStableHashCode());
+            zdo.Set(ZDOVars.s_level, level);
+            ZDOMan.instance.m_objectsByID[id] = zdo;
             return id;
         }
 

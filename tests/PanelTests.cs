@@ -90,8 +90,9 @@ namespace QuanoNia.Tests
             using (var play = HitTests.Game())
             {
                 play.Run("effect Poison", Wolf, Imp, "wait 2");
-                Assert.Contains("tooltip [1118,", play.Run(FirstRow));
-                Assert.Contains("Imp | 60 (60%) · 1 hits | Fire: 60", play.Run(FirstRow));
+                string row = play.Run(FirstRow);
+                Assert.Contains("tooltip [1118,", row);
+                Assert.Contains("Imp | 60 (60%) · 1 hits | Fire: 60", row);
                 Assert.Contains("Spell — Killing blow | 1 hits · 60", play.Run(FirstChip));
                 Assert.Contains(": Hide death summary", play.Run("hover 815 90"));
                 Assert.Contains(": Poisoned", play.Run("hover 1000 337"));
