@@ -25,6 +25,7 @@ namespace QuanoNia.Tests
             Assert.Contains("SeneaL Strong: 40 Physical", screen);
             Assert.Contains("SeneaL Body: 40%", screen);
             Assert.Contains("SeneaL Strong: 60 Fire", screen);
+            Assert.Contains("SeneaL Body: Biggest hit: 60", screen);
             Assert.Contains("SeneaL Body: Killed by Imp in the Meadows  · Death streak: 2", screen);
             Assert.Matches("Strong: Imp\n.*Strong: 60  60%\n.*Body: Spell · 60 Fire\n.*Strong: Wolf\n.*Strong: 40  40%\n.*Body: Bite · 40 Slash\n", screen);
             string tips = play.Run(FirstChip, "hover 1000 337", "hover 1230 337");
