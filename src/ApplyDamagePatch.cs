@@ -14,10 +14,10 @@ static class ApplyDamagePatch
     internal sealed class State { public float Hp; public float[] Before; public float Shield; }
 
     /// <summary>
-    /// 800 matches Harmony's Priority.First, so the health and shield snapshot is taken before
-    /// other prefixes can change the hit.
+    /// Priority.First, so the health and shield snapshot is taken before other prefixes can change
+    /// the hit.
     /// </summary>
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     static void Prefix(Character __instance, HitData hit, out State __state)
     {
         // Null by default, so the postfix skips calls the prefix rejected or threw on.

@@ -29,7 +29,7 @@ sealed class AttackGroup
 {
     public string Attack;
     public int Count;
-    public float[] D = new float[9];
+    public float[] D = new float[Dmg.Slots];
     public bool Killing;        // contains the hit that killed
     public float Biggest;       // the single worst landing
     public float Total => Dmg.Sum(D);
@@ -86,12 +86,12 @@ sealed class AttackGroup
         if (Shield >= 0.5f)
         {
             if (sb.Length > 0) sb.Append('\n');
-            sb.Append("<color=").Append("#6FB7FF").Append('>').Append(Text.F("shieldAte", Text.Num(Shield))).Append("</color>");
+            sb.Append("<color=").Append(Text.ShieldHex).Append('>').Append(Text.F("shieldAte", Text.Num(Shield))).Append("</color>");
         }
         if (Mit >= 0.5f)
         {
             if (sb.Length > 0) sb.Append('\n');
-            sb.Append("<color=").Append("#B8B2A7").Append('>').Append(Text.F("mitShort", Text.Num(Mit))).Append("</color>");
+            sb.Append("<color=").Append(Text.MitHex).Append('>').Append(Text.F("mitShort", Text.Num(Mit))).Append("</color>");
         }
         return sb.ToString();
     }

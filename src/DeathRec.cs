@@ -26,7 +26,7 @@ sealed class DeathRec
     public float[] MitCats()
     {
         // Seven categories. Dmg.CatOf folds each of the Dmg.Slots slots into one of them.
-        var m = new float[7];
+        var m = new float[Dmg.Cats];
         // Two passes, so stopped hits add their mitigation just as landed ones do.
         for (int p = 0; p < 2; p++)             // 0 landed, 1 stopped
             foreach (var h in p == 0 ? Hits : Mits)
@@ -36,10 +36,10 @@ sealed class DeathRec
     /// <summary>Mitigation by its five sources.</summary>
     public float[] MitSources()
     {
-        var m = new float[5];
+        var m = new float[Mit.Sources];
         for (int p = 0; p < 2; p++)
             foreach (var h in p == 0 ? Hits : Mits)
-                for (int j = 0; j < 5; j++) m[j] += h.Ms[j];
+                for (int j = 0; j < Mit.Sources; j++) m[j] += h.Ms[j];
         return m;
     }
     /// <summary>
@@ -76,7 +76,7 @@ sealed class DeathRec
 
     public float[] Cats()
     {
-        var c = new float[7];
+        var c = new float[Dmg.Cats];
         foreach (var h in Hits) for (int i = 0; i < Dmg.Slots; i++) c[Dmg.CatOf(i)] += h.D[i];
         return c;
     }
@@ -99,7 +99,7 @@ sealed class DeathRec
     {
         string line = Text.F("taken", Text.Num(Total), Text.Sec(Duration));
         // The shield's share is appended only when it reaches 0.5.
-        if (ShieldTotal >= 0.5f) line += " · <color=#6FB7FF>" + Text.F("shieldTotal", Text.Num(ShieldTotal)) + "</color>";
+        if (ShieldTotal >= 0.5f) line += " · <color=" + Text.ShieldHex + ">" + Text.F("shieldTotal", Text.Num(ShieldTotal)) + "</color>";
         return line;
     }
     public string Headline()

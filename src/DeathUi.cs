@@ -630,7 +630,7 @@ internal static class DeathUi
         if (mit)
         {
             scale = 1f;
-            for (int c = 0; c < 7; c++) scale = Mathf.Max(scale, cats[c] + mcats[c]);
+            for (int c = 0; c < Dmg.Cats; c++) scale = Mathf.Max(scale, cats[c] + mcats[c]);
         }
 
         // the mitigated legend, right above the rows; the swatches are the two segment
@@ -660,11 +660,10 @@ internal static class DeathUi
         }
 
         // seven damage categories, one row each
-        const int ncat = 7;
         // 46 is left for the section header. With the 508-high column, each row is 66 tall.
-        float rowH = (h - 46f) / ncat;
+        float rowH = (h - 46f) / Dmg.Cats;
         float barW = w - 24f;
-        for (int c = 0; c < ncat; c++)
+        for (int c = 0; c < Dmg.Cats; c++)
         {
             // Amounts under half a point count as nothing: no percentage, muted text and a faded
             // icon.
@@ -723,9 +722,9 @@ internal static class DeathUi
           .Append(Text.G("mitigated")).Append(": ").Append(Text.Num(mit))
           .Append(" (").Append(Text.Pct(mit / Mathf.Max(1f, mit + r.Total))).Append(')');
         float[] src = r.MitSources();
-        for (int k = 0; k < 5; k++)
+        for (int k = 0; k < Mit.Sources; k++)
             if (src[k] >= 0.5f)
-                sb.Append("\n<color=").Append("#B8B2A7").Append('>').Append(Text.G("mitSrc" + k))
+                sb.Append("\n<color=").Append(Text.MitHex).Append('>').Append(Text.G("mitSrc" + k))
                   .Append(": ").Append(Text.Num(src[k])).Append("</color>");
         if (r.Stopped > 0)
             sb.Append('\n').Append(Text.G("mitStopped")).Append(": ").Append(r.Stopped);
@@ -742,7 +741,7 @@ internal static class DeathUi
         if (r.HasMit)
         {
             float mit = r.MitCats()[c];
-            sb.Append("\n<color=").Append("#B8B2A7").Append('>').Append(Text.G("mitigated"))
+            sb.Append("\n<color=").Append(Text.MitHex).Append('>').Append(Text.G("mitigated"))
               .Append(": ").Append(Text.Num(mit))
               .Append(" (").Append(Text.Pct(got + mit >= 0.5f ? mit / (got + mit) : 0f)).Append(")</color>");
         }
@@ -751,13 +750,13 @@ internal static class DeathUi
               .Append(Text.G("mitNone")).Append("</color>");
         float[] slots = r.Slots();
         // Nine damage types fold into the seven categories through Dmg.CatOf.
-        for (int d = 0; d < 9; d++)
+        for (int d = 0; d < Dmg.Slots; d++)
             if (Dmg.CatOf(d) == c && slots[d] >= 0.5f) sb.Append('\n').Append(Text.G("type" + d)).Append(": ").Append(Text.Num(slots[d]));
         for (int a = 0; a < r.Attackers.Count; a++)
         {
             float v = 0f;
             foreach (HitRec h in r.Hits)
-                if (h.A == a) for (int d = 0; d < 9; d++) if (Dmg.CatOf(d) == c) v += h.D[d];
+                if (h.A == a) for (int d = 0; d < Dmg.Slots; d++) if (Dmg.CatOf(d) == c) v += h.D[d];
             if (v >= 0.5f)
                 sb.Append("\n<color=").Append(Hex(Theme.Col("Muted"))).Append(">")
                   .Append(Text.Starred(r.Attackers[a].Name, r.Attackers[a].Stars))
@@ -839,7 +838,7 @@ internal static class DeathUi
         rows.Add("<color=" + mutedHex + ">" + Text.G("attackerCount") + ":</color> " + r.Attackers.Count);
         List<string> lines = rows;
         if (r.ShieldTotal >= 0.5f)
-            lines.Add("<color=" + mutedHex + ">" + Text.G("shieldLabel") + ":</color> <color=#6FB7FF>"
+            lines.Add("<color=" + mutedHex + ">" + Text.G("shieldLabel") + ":</color> <color=" + Text.ShieldHex + ">"
                        + Text.Num(r.ShieldTotal) + "</color>");
         // With the shield line there are five lines, so they pack tighter.
         float lstep = lines.Count > 4 ? 25f : 29f;
@@ -955,20 +954,20 @@ internal static class DeathUi
         sb.Append("<color=").Append(Hex(AttackerColor(r, a))).Append('>').Append(Text.Starred(ar.Name, ar.Stars));
         if (ar.Count > 1) sb.Append(" ×").Append(ar.Count);
         sb.Append("</color>\n").Append(Text.Num(r.AttackerTotal(a))).Append(" (").Append(Text.Pct(share)).Append(')');
-        float[] slots = new float[9];
+        float[] slots = new float[Dmg.Slots];
         int hits = 0;
         foreach (HitRec h in r.Hits)
-            if (h.A == a) { hits++; for (int d = 0; d < 9; d++) slots[d] += h.D[d]; }
+            if (h.A == a) { hits++; for (int d = 0; d < Dmg.Slots; d++) slots[d] += h.D[d]; }
         sb.Append(" · ").Append(Text.F("hitsN", hits));
         float sh = r.AttackerShield(a);
         if (sh >= 0.5f)
-            sb.Append("\n<color=").Append("#6FB7FF").Append('>')
+            sb.Append("\n<color=").Append(Text.ShieldHex).Append('>')
               .Append(Text.F("shieldAte", Text.Num(sh))).Append("</color>");
         float mt = r.AttackerMit(a);
         if (mt >= 0.5f)
-            sb.Append("\n<color=").Append("#B8B2A7").Append('>')
+            sb.Append("\n<color=").Append(Text.MitHex).Append('>')
               .Append(Text.F("mitShort", Text.Num(mt))).Append("</color>");
-        for (int d = 0; d < 9; d++)
+        for (int d = 0; d < Dmg.Slots; d++)
             if (slots[d] >= 0.5f) sb.Append('\n').Append(Text.G("type" + d)).Append(": ").Append(Text.Num(slots[d]));
         return sb.ToString();
     }

@@ -11,7 +11,7 @@ namespace QuanoNia
         /// </summary>
         public float[] D = new float[Dmg.Slots];   // dealt
         public float[] M = new float[Dmg.Slots];   // blocked
-        public float[] Ms = new float[5];
+        public float[] Ms = new float[Mit.Sources];
         public float Shield;                       // shield kept this much of it
         public bool HasMit;
 
@@ -29,7 +29,7 @@ namespace QuanoNia
         public Src Src;
         public float[] D = new float[Dmg.Slots];
         public float[] M = new float[Dmg.Slots];
-        public float[] Ms = new float[5];
+        public float[] Ms = new float[Mit.Sources];
         public float Shield;
         public bool MitOnly;
     }

@@ -15,11 +15,11 @@ namespace QuanoNia
         [HarmonyPriority(Priority.First)]
         private static void Prefix(HitData __instance, out float[] __state) { __state = Recorder.MitStart(__instance); }
         [HarmonyPriority(Priority.Last)]
-        private static void Postfix(HitData __instance, float[] __state) { Recorder.MitEnd(__instance, __state, 0); }
+        private static void Postfix(HitData __instance, float[] __state) { Recorder.MitEnd(__instance, __state, Mit.Block); }
     }
 
     /// <summary>
-    /// Step numbers 0, 1, 2 and 3 each belong to a single method, so each one must stay unique.
+    /// The step numbers Mit.Block, Resist, Armor and Effects each belong to a single method, so each one must stay unique.
     /// </summary>
     [HarmonyPatch(typeof(HitData), "ApplyResistance")]
     internal static class MitResistPatch
@@ -27,7 +27,7 @@ namespace QuanoNia
         [HarmonyPriority(Priority.First)]
         private static void Prefix(HitData __instance, out float[] __state) { __state = Recorder.MitStart(__instance); }
         [HarmonyPriority(Priority.Last)]
-        private static void Postfix(HitData __instance, float[] __state) { Recorder.MitEnd(__instance, __state, 1); }
+        private static void Postfix(HitData __instance, float[] __state) { Recorder.MitEnd(__instance, __state, Mit.Resist); }
     }
 
     [HarmonyPatch(typeof(HitData), "ApplyArmor")]
@@ -36,6 +36,6 @@ namespace QuanoNia
         [HarmonyPriority(Priority.First)]
         private static void Prefix(HitData __instance, out float[] __state) { __state = Recorder.MitStart(__instance); }
         [HarmonyPriority(Priority.Last)]
-        private static void Postfix(HitData __instance, float[] __state) { Recorder.MitEnd(__instance, __state, 2); }
+        private static void Postfix(HitData __instance, float[] __state) { Recorder.MitEnd(__instance, __state, Mit.Armor); }
     }
 }

@@ -12,6 +12,6 @@ namespace QuanoNia
         [HarmonyPriority(Priority.First)]
         private static void Prefix(HitData hit, out float[] __state) { __state = Recorder.MitStart(hit); }
         [HarmonyPriority(Priority.Last)]
-        private static void Postfix(HitData hit, float[] __state) { Recorder.MitEnd(hit, __state, 3); }
+        private static void Postfix(HitData hit, float[] __state) { Recorder.MitEnd(hit, __state, Mit.Effects); }
     }
 }

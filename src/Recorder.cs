@@ -15,8 +15,8 @@ internal static class Recorder
     private static Src _poisonSrc, _fireSrc;
     private static float _poisonAt, _fireAt;
     private static float _lastFull = -1f;        // last instant health and rune shield were both full
-    private static readonly float[] _mit = new float[9];
-    private static readonly float[] _mitSrc = new float[5];
+    private static readonly float[] _mit = new float[Dmg.Slots];
+    private static readonly float[] _mitSrc = new float[Mit.Sources];
 
     // Private fields read to find what an attacker is swinging or visibly holding.
     private static readonly FieldInfo CurrentAttack = AccessTools.Field(typeof(Humanoid), "m_currentAttack");
@@ -74,7 +74,7 @@ internal static class Recorder
     {
         if (before == null || hit == null || hit != _rawHit) return;
         var after = Dmg.Vec(hit.m_damage);
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < Dmg.Slots; i++)
         {
             float d = before[i] - after[i];
             // Only decreases count. A type the step raised is ignored rather than subtracted.
@@ -88,23 +88,23 @@ internal static class Recorder
     {
         // Mitigation gathered since the raw hit belongs to this hit only if it is the same one.
         bool have = hit == _rawHit && _rawSrc != null;
-        var mit = new float[9]; var mitSrc = new float[5];
+        var mit = new float[Dmg.Slots]; var mitSrc = new float[Mit.Sources];
         if (have) { Array.Copy(_mit, mit, 9); Array.Copy(_mitSrc, mitSrc, 5); }
         // Whatever the damage lost since the caller's snapshot, beyond what the shield took, counts as
         // mitigation and is spread over the damage types in proportion to what each lost.
         var cur = Dmg.Vec(hit.m_damage);
-        var mine = new float[9];
+        var mine = new float[Dmg.Slots];
         float mTot = 0f;
         // Only types that fell count toward the spread; a type that grew adds nothing.
-        for (int i = 0; i < 9; i++) { mine[i] = Mathf.Max(0f, before[i] - cur[i]); mTot += mine[i]; }
+        for (int i = 0; i < Dmg.Slots; i++) { mine[i] = Mathf.Max(0f, before[i] - cur[i]); mTot += mine[i]; }
         // The part lost neither to the shield nor to earlier tracked steps. Before 50, after 20
         // and shield 10 give rest 20. If slash fell 30 and pierce fell 10, slash gets 15 and
-        // pierce 5, and all 20 go to source slot 4.
+        // pierce 5, and all 20 go to Mit.Other.
         float rest = Dmg.Sum(before) - Dmg.Sum(cur) - shield;
         if (rest > 0.05f && mTot > 0f)
         {
-            for (int i = 0; i < 9; i++) mit[i] += mine[i] * rest / mTot;
-            mitSrc[4] += rest;
+            for (int i = 0; i < Dmg.Slots; i++) mit[i] += mine[i] * rest / mTot;
+            mitSrc[Mit.Other] += rest;
         }
         // Neither health nor shield took anything, so the hit only shows what defence stopped.
         bool mitOnly = lost <= 0.05f && shield <= 0.05f;
@@ -127,7 +127,7 @@ internal static class Recorder
         if (postSum <= 0f) { post = before; postSum = Dmg.Sum(post); }
         var lh = new LiveHit { Time = Time.time, Src = src, Shield = shield, M = mit, Ms = mitSrc, MitOnly = mitOnly };
         if (postSum <= 0f) lh.D[SlotOf(hit.m_hitType)] = lost;  // no per-type amounts at all: the whole loss goes to the hit type's slot
-        else for (int i = 0; i < 9; i++) if (post[i] > 0f) lh.D[i] = lost * post[i] / postSum;
+        else for (int i = 0; i < Dmg.Slots; i++) if (post[i] > 0f) lh.D[i] = lost * post[i] / postSum;
         Hits.Add(lh);
         float cut = Time.time - MaxAge;
         while (Hits.Count > 0 && (Hits[0].Time < cut || Hits.Count > 400)) Hits.RemoveAt(0);
@@ -177,8 +177,8 @@ internal static class Recorder
             }
             if (!string.IsNullOrEmpty(h.Src.Zdo)) sets[h.Src.Key].Add(h.Src.Zdo);
             var hr = new HitRec { A = ai, Attack = h.Src.Attack, T = h.Time - now, Shield = h.Shield };
-            Array.Copy(h.D, hr.D, 9);
-            Array.Copy(h.M, hr.M, 9); Array.Copy(h.Ms, hr.Ms, 5); hr.HasMit = true;
+            Array.Copy(h.D, hr.D, Dmg.Slots);
+            Array.Copy(h.M, hr.M, Dmg.Slots); Array.Copy(h.Ms, hr.Ms, Mit.Sources); hr.HasMit = true;
             r.Hits.Add(hr);
         }
         foreach (var h in mitOnly)         // hits that were fully mitigated, kept for the defence summary
@@ -186,7 +186,7 @@ internal static class Recorder
             var mr = new HitRec { A = -1, Attack = h.Src.Attack, T = h.Time - now };
             // A fully mitigated hit from an attacker with no health-costing hit keeps A = -1.
             for (int i = 0; i < r.Attackers.Count; i++) if (r.Attackers[i].Key == h.Src.Key) { mr.A = i; break; }
-            Array.Copy(h.M, mr.M, 9); Array.Copy(h.Ms, mr.Ms, 5);
+            Array.Copy(h.M, mr.M, Dmg.Slots); Array.Copy(h.Ms, mr.Ms, Mit.Sources);
             mr.HasMit = true; r.Mits.Add(mr);
         }
         // Sources without a zdo add nothing to their set, so at least one attacker is counted.

@@ -133,7 +133,7 @@ internal static class Store
                         var h = new HitRec { A = int.Parse(f[1], CultureInfo.InvariantCulture), Attack = f[2], T = F(f[3]) };
                         // Fields 4–12 are nine damage values, 13 is the shield and 14 onward is
                         // the optional mitigation. Fields missing at the end keep their defaults.
-                        for (var i = 0; i < 9 && 4 + i < f.Length; i++) h.D[i] = F(f[4 + i]);
+                        for (var i = 0; i < Dmg.Slots && 4 + i < f.Length; i++) h.D[i] = F(f[4 + i]);
                         if (f.Length > 13) h.Shield = F(f[13]);
                         if (f.Length > 14) ReadMit(h, f, 14);
                         d.Hits.Add(h);
@@ -194,7 +194,7 @@ internal static class Store
                     sb.Append("H|").Append(h.A.ToString(CultureInfo.InvariantCulture))
                       .Append('|').Append(Clean(h.Attack))
                       .Append('|').Append(S(h.T));
-                    for (var i = 0; i < 9; i++) sb.Append('|').Append(S(h.D[i]));
+                    for (var i = 0; i < Dmg.Slots; i++) sb.Append('|').Append(S(h.D[i]));
                     sb.Append('|').Append(S(h.Shield));
                     if (h.HasMit) WriteMit(sb, h);
                     sb.Append('\n');
@@ -230,14 +230,14 @@ internal static class Store
     {
         h.HasMit = true;
         // Mitigation is nine values followed by five more, fourteen fields in all.
-        for (var i = 0; i < 9 && at + i < f.Length; i++) h.M[i] = F(f[at + i]);
-        for (var i = 0; i < 5 && at + 9 + i < f.Length; i++) h.Ms[i] = F(f[at + 9 + i]);
+        for (var i = 0; i < Dmg.Slots && at + i < f.Length; i++) h.M[i] = F(f[at + i]);
+        for (var i = 0; i < Mit.Sources && at + Dmg.Slots + i < f.Length; i++) h.Ms[i] = F(f[at + Dmg.Slots + i]);
     }
 
     private static void WriteMit(StringBuilder sb, HitRec h)
     {
-        for (var i = 0; i < 9; i++) sb.Append('|').Append(S(h.M[i]));
-        for (var i = 0; i < 5; i++) sb.Append('|').Append(S(h.Ms[i]));
+        for (var i = 0; i < Dmg.Slots; i++) sb.Append('|').Append(S(h.M[i]));
+        for (var i = 0; i < Mit.Sources; i++) sb.Append('|').Append(S(h.Ms[i]));
     }
 
     /// <summary>
@@ -290,7 +290,7 @@ internal static class Store
             // 1.
             var all0 = UnityEngine.Mathf.Max(1f, d.Total);
             var first = true;
-            for (var k = 0; k < 7; k++)
+            for (var k = 0; k < Dmg.Cats; k++)
             {
                 // Categories under half a point are left out.
                 if (c[k] < 0.5f) continue;
