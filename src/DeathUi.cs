@@ -524,10 +524,10 @@ internal static class DeathUi
         screen.pivot = new Vector2(0.5f, 0f);
         screen.anchoredPosition = new Vector2(0f, 56f);
         screen.sizeDelta = new Vector2(660f, 158f);
-        Image sbar = screen.gameObject.AddComponent<Image>();
-        sbar.sprite = Theme.Part("Window");
-        sbar.type = Image.Type.Sliced;
-        sbar.raycastTarget = true;                 // catch the clicks that would hit the world
+        Image card = screen.gameObject.AddComponent<Image>();
+        card.sprite = Theme.Part("Window");
+        card.type = Image.Type.Sliced;
+        card.raycastTarget = true;                 // catch the clicks that would hit the world
         _screen = screen.gameObject;
 
         Txt(screen, Text.G("youDied"), "Title", 44f, mark, TextAlignmentOptions.Center, 20f, 8f, 620f, 54f);
@@ -536,7 +536,7 @@ internal static class DeathUi
         // Centres the 160 and 290 buttons and their 12 gap in the 660 card: (660 - 462) / 2 = 99.
         float bx = (660f - (160f + 12f + 290f)) * 0.5f;
         Btn(screen, bx, 100f, 160f, 44f, false,
-            Text.Tr ? "ÖZET" : "SUMMARY", "chart-bar",
+            Text.Turkish ? "ÖZET" : "SUMMARY", "chart-bar",
             ToggleSummary, null,
             () => Text.G(_panel != null ? "hideSummary" : "showSummary"));
         _respawnText = Btn(screen, bx + 160f + 12f, 100f, 290f, 44f, true, Text.G("respawn"), null, Respawn, null);
@@ -673,8 +673,8 @@ internal static class DeathUi
             Color icc = any || hatched ? cc : new Color(cc.r, cc.g, cc.b, 0.35f);
             RectTransform row = At(Rt("Row", box), 12f, 44f + c * rowH, barW, rowH - 4f);
 
-            Image hex = Img(row, "IconBox", Theme.Part("Card"), Color.white, 0f, 2f, 48f, 48f);
-            Pic(hex.transform, Theme.Icon(Dmg.CatGlyph[c]), icc, 9f, 9f, 30f, 30f);
+            Image iconBox = Img(row, "IconBox", Theme.Part("Card"), Color.white, 0f, 2f, 48f, 48f);
+            Pic(iconBox.transform, Theme.Icon(Dmg.CatGlyph[c]), icc, 9f, 9f, 30f, 30f);
             Txt(row, Text.Num(cats[c]) + " " + Text.G("cat" + c), "Strong", 18f,
                 any ? text : muted, TextAlignmentOptions.Left, 60f, 2f, barW - 140f, 24f);
             if (any)
@@ -776,11 +776,11 @@ internal static class DeathUi
         string mutedHex = Hex(muted);
 
         bool show = Plugin.ShowAttacks.Value;
-        string eyeFa = show ? "eye" : "eye-slash";
-        if (Theme.Icon(eyeFa) == null) eyeFa = Theme.Icon("eye") != null ? "eye" : null;
+        string eyeGlyph = show ? "eye" : "eye-slash";
+        if (Theme.Icon(eyeGlyph) == null) eyeGlyph = Theme.Icon("eye") != null ? "eye" : null;
         Btn(box, w - 44f, 5f, 30f, 30f, false,
-            eyeFa == null ? (show ? "-" : "+") : "",      // the glyph carries it when the font has one
-            eyeFa, ToggleAttacks,
+            eyeGlyph == null ? (show ? "-" : "+") : "",      // the glyph carries it when the font has one
+            eyeGlyph, ToggleAttacks,
             Text.G(show ? "hideAttacks" : "showAttacks"));
 
         // rows are taller when the attack lines show under them
@@ -836,14 +836,13 @@ internal static class DeathUi
         rows.Add("<color=" + mutedHex + ">" + Text.G("biggest") + ":</color> " + Text.Num(maxHit));
         rows.Add("<color=" + mutedHex + ">" + Text.G("time") + ":</color> " + Text.Sec(r.Duration) + " " + Text.G("sec"));
         rows.Add("<color=" + mutedHex + ">" + Text.G("attackerCount") + ":</color> " + r.Attackers.Count);
-        List<string> lines = rows;
         if (r.ShieldTotal >= 0.5f)
-            lines.Add("<color=" + mutedHex + ">" + Text.G("shieldLabel") + ":</color> <color=" + Text.ShieldHex + ">"
+            rows.Add("<color=" + mutedHex + ">" + Text.G("shieldLabel") + ":</color> <color=" + Text.ShieldHex + ">"
                        + Text.Num(r.ShieldTotal) + "</color>");
         // With the shield line there are five lines, so they pack tighter.
-        float lstep = lines.Count > 4 ? 25f : 29f;
-        for (int i = 0; i < lines.Count; i++)
-            Txt(box, lines[i], "Body", 17f, text, TextAlignmentOptions.Left, 164f, 56f + i * lstep, w - 178f, 26f);
+        float lstep = rows.Count > 4 ? 25f : 29f;
+        for (int i = 0; i < rows.Count; i++)
+            Txt(box, rows[i], "Body", 17f, text, TextAlignmentOptions.Left, 164f, 56f + i * lstep, w - 178f, 26f);
 
         // biggest first; when they will not all fit, the last row becomes the "+N more" line
         List<int> order = new List<int>();
@@ -976,14 +975,14 @@ internal static class DeathUi
     {
         // every status effect held at death, split into two cards drawn the same way:
         // the debuffs, tinted for what they did to you, and the rest
-        List<BuffRec> debu = new List<BuffRec>();
+        List<BuffRec> debuffs = new List<BuffRec>();
         List<BuffRec> good = new List<BuffRec>();
         foreach (BuffRec b in r.Buffs)
-            (IsDebuff(b) ? debu : good).Add(b);
+            (IsDebuff(b) ? debuffs : good).Add(b);
 
         float gap = 8f;
         float cw = (w - gap) * 0.5f;
-        EffectBox(p, Text.G("debuffs"), Text.G("noDebuffs"), debu, true, x, y, cw, h);
+        EffectBox(p, Text.G("debuffs"), Text.G("noDebuffs"), debuffs, true, x, y, cw, h);
         EffectBox(p, Text.G("goodBuffs"), Text.G("noGoodBuffs"), good, false, x + cw + gap, y, cw, h);
     }
 
@@ -1009,25 +1008,25 @@ internal static class DeathUi
         {
             float bx = 14f + i * step;
             BuffRec b = list[i];
-            Image hex = Img(box, "Buff", Theme.Part("Card"), Color.white, bx, top, sz, sz);
+            Image card = Img(box, "Buff", Theme.Part("Card"), Color.white, bx, top, sz, sz);
             if (debuff)
-                Img(hex.transform, "DebuffMark", Theme.Round, new Color(0.85f, 0.25f, 0.2f, 0.85f),
+                Img(card.transform, "DebuffMark", Theme.Round, new Color(0.85f, 0.25f, 0.2f, 0.85f),
                      5f, sz - 5f, sz - 10f, 3f);
             Sprite icon = EffectIcon(b.Hash);
-            if (icon != null) Pic(hex.transform, icon, Color.white, 4f, 4f, sz - 8f, sz - 8f);
-            else Pic(hex.transform, Theme.Icon(debuff ? "warning" : "sparkle"),
+            if (icon != null) Pic(card.transform, icon, Color.white, 4f, 4f, sz - 8f, sz - 8f);
+            else Pic(card.transform, Theme.Icon(debuff ? "warning" : "sparkle"),
                       debuff ? Theme.Col("Bad") : Theme.Col("Accent"),
                       8f, 8f, sz - 16f, sz - 16f);
             string tip = "<color=" + accHex + ">" + b.Name + "</color>";
             if (!string.IsNullOrEmpty(b.Tip)) tip += "\n<color=" + mutedHex + ">" + b.Tip + "</color>";
-            AddZone(hex.rectTransform, tip, false);
+            AddZone(card.rectTransform, tip, false);
         }
         if (shown < list.Count)
         {
             // the count of the rest, with their names in its tip
             float bx = 14f + shown * step;
-            Image hex = Img(box, "More", Theme.Part("Card"), Color.white, bx, top, sz, sz);
-            Txt(hex.transform, "+" + (list.Count - shown), "Strong", 16f, Theme.Col("Text"),
+            Image card = Img(box, "More", Theme.Part("Card"), Color.white, bx, top, sz, sz);
+            Txt(card.transform, "+" + (list.Count - shown), "Strong", 16f, Theme.Col("Text"),
                 TextAlignmentOptions.Center, 0f, 0f, sz, sz);
             StringBuilder sb = new StringBuilder();
             for (int i = shown; i < list.Count; i++)
@@ -1035,7 +1034,7 @@ internal static class DeathUi
                 if (sb.Length > 0) sb.Append('\n');
                 sb.Append("<color=").Append(accHex).Append('>').Append(list[i].Name).Append("</color>");
             }
-            AddZone(hex.rectTransform, sb.ToString(), false);
+            AddZone(card.rectTransform, sb.ToString(), false);
         }
     }
 

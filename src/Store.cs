@@ -288,14 +288,14 @@ internal static class Store
             var c = d.Cats();
             // A floor of 1 avoids dividing by zero. With a total of 0, every share is divided by
             // 1.
-            var all0 = UnityEngine.Mathf.Max(1f, d.Total);
+            var total = UnityEngine.Mathf.Max(1f, d.Total);
             var first = true;
             for (var k = 0; k < Dmg.Cats; k++)
             {
                 // Categories under half a point are left out.
                 if (c[k] < 0.5f) continue;
                 sb.Append(first ? "" : " · ").Append(Text.G("cat" + k)).Append(' ').Append(Text.Num(c[k]))
-                  .Append(" (").Append(Text.Pct(c[k] / all0)).Append(')');
+                  .Append(" (").Append(Text.Pct(c[k] / total)).Append(')');
                 first = false;
             }
             // A newline is added only if at least one category was printed.

@@ -163,7 +163,7 @@ namespace QuanoNia
         /// Read on every lookup rather than cached, so a change to the setting or to the game
         /// language shows up in the next string built.
         /// </summary>
-        internal static bool Tr
+        internal static bool Turkish
         {
             get
             {
@@ -195,7 +195,7 @@ namespace QuanoNia
         {
             string[] p;
             if (!D.TryGetValue(key, out p)) return null;
-            return Tr ? p[0] : p[1];
+            return Turkish ? p[0] : p[1];
         }
 
         internal static string Or(string key, string fallback)
@@ -220,14 +220,14 @@ namespace QuanoNia
         /// </summary>
         internal static string Num(float v)
         {
-            return Mathf0(v).ToString(CultureInfo.InvariantCulture);
+            return Round(v).ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
         /// Rounds half away from zero, so 2.5 becomes 3 and -2.5 becomes -3, where the default
         /// banker's rounding would give 2 and -2.
         /// </summary>
-        private static int Mathf0(float v)
+        private static int Round(float v)
         {
             return (int)System.Math.Round(v, System.MidpointRounding.AwayFromZero);
         }
@@ -241,7 +241,7 @@ namespace QuanoNia
             // Formatting invariantly first and then swapping the separator gives the Turkish comma
             // without depending on the machine's current culture.
             string s = v.ToString("0.0", CultureInfo.InvariantCulture);
-            return Tr ? s.Replace('.', ',') : s;
+            return Turkish ? s.Replace('.', ',') : s;
         }
 
         /// <summary>
@@ -251,8 +251,8 @@ namespace QuanoNia
         /// </summary>
         internal static string Pct(float share)
         {
-            string n = Mathf0(share * 100f).ToString(CultureInfo.InvariantCulture);
-            return Tr ? "%" + n : n + "%";
+            string n = Round(share * 100f).ToString(CultureInfo.InvariantCulture);
+            return Turkish ? "%" + n : n + "%";
         }
 
         /// <summary>
