@@ -22,9 +22,8 @@ namespace QuanoNia
                 if (!Plugin.HoldRespawn.Value) return true;
                 // Once Released is set, the game's own respawn request goes through.
                 if (!DeathUi.IsDead || DeathUi.Released || AfterDeath == null) return true;
-                object after = AfterDeath.GetValue(__instance);
                 // A missing or non-bool value also falls through to the game.
-                if (!(after is bool) || !((bool)after)) return true;  // no respawn allowed
+                if (AfterDeath.GetValue(__instance) is not true) return true;  // no respawn allowed
                 // Logs only when the hold starts; later requests while holding stay silent.
                 if (!DeathUi.Holding) Plugin.Log.LogInfo("Respawn waits for the Respawn button");
                 DeathUi.Holding = true;

@@ -249,8 +249,8 @@ namespace QuanoNia
                 {
                     // The second slot receives TryColor's out value once Invoke returns.
                     object[] args = { Enum.Parse(_color, name), null };
-                    if ((bool)_tryColor.Invoke(null, args) && args[1] is Color)
-                        return (Color)args[1];
+                    if ((bool)_tryColor.Invoke(null, args) && args[1] is Color color)
+                        return color;
                 }
                 catch { }
             }
